@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Builds Reg, then runs Reg.exe under mono as a user does, each case in a fresh temp folder.
+cd "$(dirname "$0")/.." || exit 1
+dotnet build src -nologo -v q >/dev/null || { echo "build failed"; exit 1; }
+reg=$PWD/src/bin/Debug/net48/Reg.exe
+usage="Reg.exe <R|U> <PathToDLL>"
+base=$(mktemp -d)
+trap 'rm -rf "$base"' EXIT
+
+# Runs Reg.exe in the case's working folder: out holds what it printed, rc its exit code.
+run()
+{
+    out=$(cd "$dir/wd" && mono "$reg" "$@" </dev/null 2>&1)
+    rc=$?
+}
+
+test_usage()
+{
+    run && [ $rc = 0 ] && grep -qF "$usage" <<<"$out" && grep -qF "Drücken Sie eine beliebige Taste zum beenden." <<<"$out"
+}
+
+test_arguments()
+{
+    run R notes.txt && grep -qF "Fehlerhafte Parameter" <<<"$out" && grep -qF "$usage" <<<"$out" &&
+    run "?" && grep -qF "$usage" <<<"$out" && ! grep -qF "Fehlerhafte" <<<"$out"
+}
+
+passed=0 failed=0
+for name in usage arguments
+do
+    dir=$base/$name
+    mkdir -p "$dir/root/SysWOW64" "$dir/reg" "$dir/tmp" "$dir/wd"
+    export SystemRoot=$dir/root MONO_REGISTRY_PATH=$dir/reg TMPDIR=$dir/tmp
+    if test_$name
+    then
+        echo "ok   $name"; passed=$((passed + 1))
+    else
+        echo "FAIL $name"; echo "$out"; failed=$((failed + 1))
+    fi
+done
+echo "$passed passed, $failed failed"
+[ $failed = 0 ]
