@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
-# Builds Reg, then runs Reg.exe under mono as a user does, each case in a fresh temp folder.
+# Builds Reg and the sample library, then runs Reg.exe under mono as a user does, each case in a fresh temp folder.
 cd "$(dirname "$0")/.." || exit 1
-dotnet build src -nologo -v q >/dev/null || { echo "build failed"; exit 1; }
+dotnet build src -nologo -v q >/dev/null && dotnet build tests/Sample -nologo -v q >/dev/null || { echo "build failed"; exit 1; }
 reg=$PWD/src/bin/Debug/net48/Reg.exe
+dll=$PWD/tests/Sample/bin/Debug/net48/Sample.dll
 usage="Reg.exe <R|U> <PathToDLL>"
+clsid="ClassesRoot/clsid/{6d1c5f3a-2b7e-4c11-9a40-5e0f3b2d8c71}"
 base=$(mktemp -d)
 trap 'rm -rf "$base"' EXIT
 
@@ -25,8 +27,19 @@ test_arguments()
     run "?" && grep -qF "$usage" <<<"$out" && ! grep -qF "Fehlerhafte" <<<"$out"
 }
 
+test_register()
+{
+    run R "$dll" && [ $rc = 0 ] && [ -f "$dir/root/SysWOW64/Sample.dll" ] &&
+    grep -qF "file://$dir/root/SysWOW64/Sample.dll" "$dir/reg/$clsid/inprocserver32/values.xml" && [ -d "$dir/reg/ClassesRoot/.sample" ]
+}
+
+test_failure()
+{
+    run R "$dir/missing.dll" && [ $rc != 0 ] && grep -q "^Fehler:" "$dir/wd/log.txt"
+}
+
 passed=0 failed=0
-for name in usage arguments
+for name in usage arguments register failure
 do
     dir=$base/$name
     mkdir -p "$dir/root/SysWOW64" "$dir/reg" "$dir/tmp" "$dir/wd"
