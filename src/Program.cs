@@ -49,10 +49,7 @@ namespace Reg
                             {
                                 File.Copy(args[1], tmpFile, true);
                             }
-                            else
-                            {
-                                if (!ra.UnregisterAssembly(Assembly.LoadFrom(tmpFile))) throw new Exception("Fehler beim Deregistrieren");
-                            }
+                            if (!ra.UnregisterAssembly(Assembly.LoadFrom(tmpFile))) throw new Exception("Fehler beim Deregistrieren");
                             var folder = GetSystemDirectory();
                             tmpFilePath = folder + Path.DirectorySeparatorChar + Path.GetFileName(args[1]);
                             if (File.Exists(tmpFilePath))

@@ -38,8 +38,22 @@ test_failure()
     run R "$dir/missing.dll" && [ $rc != 0 ] && grep -q "^Fehler:" "$dir/wd/log.txt"
 }
 
+test_unregister()
+{
+    run R "$dll" && [ $rc = 0 ] && cp /bin/sleep "$dir/prevhost" || return 1
+    "$dir/prevhost" 60 &
+    local pid=$!
+    run U "$dll" && [ $rc = 0 ] && [ ! -e "$dir/root/SysWOW64/Sample.dll" ] && [ ! -e "$dir/tmp/Sample.dll" ] &&
+    [ ! -e "$dir/reg/$clsid" ] && [ ! -e "$dir/reg/ClassesRoot/.sample" ]
+    local ok=$?
+    # Reg.exe's Process.Kill ends prevhost with SIGKILL (137); one still running gets the test's SIGTERM (143) and fails.
+    kill -TERM $pid 2>/dev/null
+    wait $pid 2>/dev/null
+    [ $? = 137 ] && return $ok
+}
+
 passed=0 failed=0
-for name in usage arguments register failure
+for name in usage arguments register failure unregister
 do
     dir=$base/$name
     mkdir -p "$dir/root/SysWOW64" "$dir/reg" "$dir/tmp" "$dir/wd"
