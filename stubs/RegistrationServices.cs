@@ -15,7 +15,7 @@ namespace Reg
             var types = ComTypes(assembly);
             foreach (Type type in types)
             {
-                var clsid = "{" + type.GUID.ToString().ToUpper() + "}";
+                var clsid = Clsid(type);
                 var progId = Marshal.GenerateProgIdForType(type);
                 using (RegistryKey key = Registry.ClassesRoot.CreateSubKey("CLSID\\" + clsid))
                 {
@@ -47,7 +47,7 @@ namespace Reg
             foreach (Type type in types)
             {
                 Call(type, typeof(ComUnregisterFunctionAttribute));
-                Registry.ClassesRoot.DeleteSubKeyTree("CLSID\\{" + type.GUID.ToString().ToUpper() + "}", false);
+                Registry.ClassesRoot.DeleteSubKeyTree("CLSID\\" + Clsid(type), false);
                 Registry.ClassesRoot.DeleteSubKeyTree(Marshal.GenerateProgIdForType(type), false);
             }
             return types.Count > 0;
@@ -63,6 +63,11 @@ namespace Reg
                 if (type.IsClass && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null && (visible == null || visible.Value)) types.Add(type);
             }
             return types;
+        }
+
+        static string Clsid(Type type)
+        {
+            return "{" + type.GUID.ToString().ToUpper() + "}";
         }
 
         static void Call(Type type, Type attribute)
