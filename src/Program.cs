@@ -38,17 +38,14 @@ namespace Reg
                     {
                         var folder = GetSystemDirectory();
                         tmpFilePath = folder + Path.DirectorySeparatorChar + Path.GetFileName(args[1]);
-                        File.Copy(args[1], tmpFilePath);
+                        File.Copy(args[1], tmpFilePath, true);
                         if (!ra.RegisterAssembly(Assembly.LoadFrom(tmpFilePath), AssemblyRegistrationFlags.SetCodeBase)) throw new Exception("Fehler beim Registrieren");
                     }
                     else
                         if (args[0].Equals("u", StringComparison.CurrentCultureIgnoreCase) && (args.Length > 1) && args[1].EndsWith(".dll", StringComparison.CurrentCultureIgnoreCase))
                         {
                             tmpFile = Path.GetTempPath() + Path.GetFileName(args[1]);
-                            if (!File.Exists(tmpFile))
-                            {
-                                File.Copy(args[1], tmpFile, true);
-                            }
+                            File.Copy(args[1], tmpFile, true);
                             if (!ra.UnregisterAssembly(Assembly.LoadFrom(tmpFile))) throw new Exception("Fehler beim Deregistrieren");
                             var folder = GetSystemDirectory();
                             tmpFilePath = folder + Path.DirectorySeparatorChar + Path.GetFileName(args[1]);

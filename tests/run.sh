@@ -29,7 +29,7 @@ test_arguments()
 
 test_register()
 {
-    run R "$dll" && [ $rc = 0 ] && [ -f "$dir/root/SysWOW64/Sample.dll" ] &&
+    run R "$dll" && [ $rc = 0 ] && run R "$dll" && [ $rc = 0 ] && [ -f "$dir/root/SysWOW64/Sample.dll" ] &&
     grep -qF "file://$dir/root/SysWOW64/Sample.dll" "$dir/reg/$clsid/inprocserver32/values.xml" && [ -d "$dir/reg/ClassesRoot/.sample" ]
 }
 
@@ -40,7 +40,8 @@ test_failure()
 
 test_unregister()
 {
-    run R "$dll" && [ $rc = 0 ] && cp /bin/sleep "$dir/prevhost" || return 1
+    # A stale file of the same name in the temp folder, left by an earlier run, must not be unregistered instead.
+    run R "$dll" && [ $rc = 0 ] && cp /bin/sleep "$dir/prevhost" && cp "$reg" "$dir/tmp/Sample.dll" || return 1
     "$dir/prevhost" 60 &
     local pid=$!
     run U "$dll" && [ $rc = 0 ] && [ ! -e "$dir/root/SysWOW64/Sample.dll" ] && [ ! -e "$dir/tmp/Sample.dll" ] &&
