@@ -12,8 +12,8 @@ namespace Reg
     {
         static int Main(string[] args)
         {
-            var tmpFile = (string)null;
-            var tmpFilePath = (string)null;
+            string tmpFile = null;
+            string tmpFilePath = null;
 
             try
             {
