@@ -17,8 +17,6 @@ namespace Reg
 
             try
             {
-                Dictionary<object, object> ht = new Dictionary<object, object>();
-
                 RegistrationServices ra = new RegistrationServices();
 
                 if (args.Length == 0)
