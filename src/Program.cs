@@ -13,7 +13,7 @@ namespace Reg
         static int Main(string[] args)
         {
             string tmpFile = null;
-            string tmpFilePath = null;
+            string systemFilePath = null;
 
             try
             {
@@ -35,9 +35,9 @@ namespace Reg
                     if (args[0].Equals("r", StringComparison.CurrentCultureIgnoreCase) && (args.Length > 1) && args[1].EndsWith(".dll", StringComparison.CurrentCultureIgnoreCase))
                     {
                         var folder = GetSystemDirectory();
-                        tmpFilePath = folder + Path.DirectorySeparatorChar + Path.GetFileName(args[1]);
-                        File.Copy(args[1], tmpFilePath, true);
-                        if (!ra.RegisterAssembly(Assembly.LoadFrom(tmpFilePath), AssemblyRegistrationFlags.SetCodeBase)) throw new Exception("Fehler beim Registrieren");
+                        systemFilePath = folder + Path.DirectorySeparatorChar + Path.GetFileName(args[1]);
+                        File.Copy(args[1], systemFilePath, true);
+                        if (!ra.RegisterAssembly(Assembly.LoadFrom(systemFilePath), AssemblyRegistrationFlags.SetCodeBase)) throw new Exception("Fehler beim Registrieren");
                     }
                     else
                         if (args[0].Equals("u", StringComparison.CurrentCultureIgnoreCase) && (args.Length > 1) && args[1].EndsWith(".dll", StringComparison.CurrentCultureIgnoreCase))
@@ -46,8 +46,8 @@ namespace Reg
                             File.Copy(args[1], tmpFile, true);
                             if (!ra.UnregisterAssembly(Assembly.LoadFrom(tmpFile))) throw new Exception("Fehler beim Deregistrieren");
                             var folder = GetSystemDirectory();
-                            tmpFilePath = folder + Path.DirectorySeparatorChar + Path.GetFileName(args[1]);
-                            if (File.Exists(tmpFilePath))
+                            systemFilePath = folder + Path.DirectorySeparatorChar + Path.GetFileName(args[1]);
+                            if (File.Exists(systemFilePath))
                             {
                                 Process[] procs = Process.GetProcessesByName("prevhost");
                                 foreach (Process proc in procs)
@@ -56,7 +56,7 @@ namespace Reg
                                     proc.WaitForExit();
                                 }
                             }
-                            File.Delete(tmpFilePath);
+                            File.Delete(systemFilePath);
                         }
                         else if (args[0].Length > 0)
                         {
