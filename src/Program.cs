@@ -17,7 +17,7 @@ namespace Reg
 
             try
             {
-                RegistrationServices ra = new RegistrationServices();
+                RegistrationServices registrationServices = new RegistrationServices();
 
                 if (args.Length == 0)
                 {
@@ -37,14 +37,14 @@ namespace Reg
                         var folder = GetSystemDirectory();
                         systemFilePath = folder + Path.DirectorySeparatorChar + Path.GetFileName(args[1]);
                         File.Copy(args[1], systemFilePath, true);
-                        if (!ra.RegisterAssembly(Assembly.LoadFrom(systemFilePath), AssemblyRegistrationFlags.SetCodeBase)) throw new Exception("Fehler beim Registrieren");
+                        if (!registrationServices.RegisterAssembly(Assembly.LoadFrom(systemFilePath), AssemblyRegistrationFlags.SetCodeBase)) throw new Exception("Fehler beim Registrieren");
                     }
                     else
                         if (args[0].Equals("u", StringComparison.CurrentCultureIgnoreCase) && (args.Length > 1) && args[1].EndsWith(".dll", StringComparison.CurrentCultureIgnoreCase))
                         {
                             tmpFile = Path.GetTempPath() + Path.GetFileName(args[1]);
                             File.Copy(args[1], tmpFile, true);
-                            if (!ra.UnregisterAssembly(Assembly.LoadFrom(tmpFile))) throw new Exception("Fehler beim Deregistrieren");
+                            if (!registrationServices.UnregisterAssembly(Assembly.LoadFrom(tmpFile))) throw new Exception("Fehler beim Deregistrieren");
                             var folder = GetSystemDirectory();
                             systemFilePath = folder + Path.DirectorySeparatorChar + Path.GetFileName(args[1]);
                             if (File.Exists(systemFilePath))
